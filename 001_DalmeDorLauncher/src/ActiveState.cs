@@ -2,6 +2,9 @@ namespace DalmeDor.Launcher;
 
 public sealed record ActiveState(InstalledBuild Current, InstalledBuild Previous);
 
+/// <summary>Directory is the build's random folder name under builds; the rest comes from its signed release.</summary>
+public sealed record InstalledBuild(string Directory, string BuildId, int Protocol, int Content, int SaveSchema);
+
 /// <summary>
 /// CompletedBytes and TotalBytes count bytes for the File named in this report.
 /// </summary>

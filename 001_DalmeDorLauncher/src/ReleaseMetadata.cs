@@ -25,3 +25,6 @@ public sealed record ReleaseManifest(
     ReleaseFile[] Files,
     long ReleaseSequence = 0,
     ReleaseNote[] History = null!);
+
+/// <summary>What a retained launcher build proves about itself, read without the expiry check.</summary>
+public sealed record LauncherReplacementBaseline(string BuildId, long ReleaseSequence, DateTimeOffset ExpiresAt);

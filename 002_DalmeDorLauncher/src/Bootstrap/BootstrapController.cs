@@ -4,6 +4,23 @@ using DalmeDor.Launcher.SelfUpdate;
 
 namespace DalmeDor.Launcher.Bootstrap;
 
+public interface ILauncherRunner
+{
+    /// <summary>
+    /// The ack directory is where the child must write its readiness acknowledgement for buildId.
+    /// </summary>
+    ILauncherChild Start(string verifiedExecutable, string uiConfigPath, string buildId, string ackDirectory);
+}
+public interface ILauncherChild : IDisposable
+{
+    /// <summary>
+    /// Returns false on timeout or early exit.
+    /// </summary>
+    Task<bool> WaitForReadyAsync(TimeSpan timeout);
+    Task<int> WaitForExitAsync();
+    Task StopAsync();
+}
+
 /// <summary>Owns the crash-safe activation lifecycle of the launcher package itself.</summary>
 public sealed class BootstrapController(
     Patcher packages,
@@ -25,7 +42,7 @@ public sealed class BootstrapController(
         // The durable record must name exactly the installed current build as candidate and the
         // retained previous build as baseline. Any mismatch means there is nothing to resume.
         if (packageState.Current is null || packageState.Previous is null || updateState is null
-            || updateState.Phase != SelfUpdatePhase.ReadyCandidate
+            || updateState.Phase != SelfUpdatePhase.RolledBack
             || updateState.CandidateBuild != packageState.Current.BuildId
             || updateState.PreviousBuild != packageState.Previous.BuildId)
         {
@@ -84,14 +101,14 @@ public sealed class BootstrapController(
         // A Prepared record whose previous build is no longer current belongs to a replacement
         // that already activated. That replacement must run its trial before another candidate is
         // prepared.
-        if (state.State is { Phase: SelfUpdatePhase.Prepared } prepared && prepared.PreviousBuild != current.BuildId)
+        if (state.State is { Phase: SelfUpdatePhase.Preparing } prepared && prepared.PreviousBuild != current.BuildId)
         {
             throw new InvalidOperationException("An activated replacement must finish its trial first.");
         }
         // Prepare is recorded before installing, so an interrupted install is recognised on the
         // next start. Begin is recorded only once the candidate package exists.
         state.Prepare(lease, current.BuildId, verified.BuildId);
-        InstalledBuild candidate = await packages.InstallAsync(verified, envelope, trust, Platform, Architecture, ct: ct);
+        InstalledBuild candidate = await packages.InstallAsync(verified, envelope, trust, Platform, Architecture, cancellationToken: ct);
         state.Begin(lease, current.BuildId, candidate.BuildId);
     }
 
@@ -110,7 +127,7 @@ public sealed class BootstrapController(
         // after activation it becomes the first runnable trial candidate.
         SelfUpdateState? durableUpdate = state.State;
         bool preparedBeforeActivation = false;
-        if (durableUpdate?.Phase == SelfUpdatePhase.Prepared)
+        if (durableUpdate?.Phase == SelfUpdatePhase.Preparing)
         {
             // The current build is still the baseline, so the replacement was never activated.
             if (packageState.Current.BuildId == durableUpdate.PreviousBuild)

@@ -16,49 +16,55 @@ internal static class Program
         LauncherTaskbarIdentity.Apply();
         try
         {
-            // The MSI entry point takes exactly one argument and skips config parsing entirely.
-            if (args.Length == 1 && args[0] == "--msi-start") return await MsiStart.RunAsync();
-            // Recovery needs four arguments: config, verb, signed manifest and acknowledgement
-            // path.
-            bool recover = args.Length == 4 && args[1] == "retry-interrupted-ready-update";
-            if (args.Length != 1 && !(args.Length == 3 && args[1] == "install") && !recover)
-                throw new ArgumentException("Use <config.json>, <config.json> install <signed-manifest.json>, or <config.json> retry-interrupted-ready-update <signed-manifest.json> <ack.json>.");
-            // A JSON null literal deserializes to null and is rejected here rather than failing
-            // later on a null config.
-            var config = JsonSerializer.Deserialize<BootstrapConfig>(await File.ReadAllBytesAsync(args[0])) ?? throw new InvalidDataException("Empty bootstrap config.");
-            config.Validate();
-            string packageRoot = Path.GetFullPath(config.PackageRoot), stateDir = Path.GetFullPath(config.StateDirectory);
-            using var http = new HttpClient();
-            var patcher = new Patcher(packageRoot, new HttpArtifactSource(http));
-            var state = new SelfUpdateStore(stateDir);
-            var controller = new BootstrapController(patcher, state, new ProcessLauncherRunner(), config.TrustedKeys, config.Channel, Path.Combine(stateDir, "acks"));
-            // After a retry with four arguments, the install branch below is skipped and control
-            // goes straight to running the launcher.
-            if (recover) controller.RetryInterruptedReadyCandidate(await File.ReadAllBytesAsync(args[2]), args[3]);
-            if (args.Length == 3)
-            {
-                var bytes = await File.ReadAllBytesAsync(args[2]);
-                // The manifest must verify against the pinned keys, the configured channel,
-                // Windows x64 and the "launcher" product before any release field is trusted.
-                var manifest = ManifestVerifier.Verify(bytes, config.TrustedKeys, config.Channel, "win", "x64", DateTimeOffset.UtcNow, "launcher");
-                if (manifest.ReleaseSequence < 1) throw new InvalidDataException("Launcher package needs a signed positive release sequence.");
-                // With no current build this is a first install, done under the bootstrap lease;
-                // otherwise the package is staged as a candidate beside the running build.
-                if (patcher.State.Current == null)
-                {
-                    using var lease = state.AcquireBootstrapLease();
-                    await patcher.InstallAsync(manifest, bytes, config.TrustedKeys, "win", "x64");
-                }
-                else await controller.BeginCandidateAsync(manifest, bytes);
-            }
-            // Every successful path ends here, and the launcher gets 30 seconds to report ready.
-            return await controller.RunAsync(config.UiConfigPath, TimeSpan.FromSeconds(30));
+            return await RunAsync(args);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException or ArgumentException or JsonException)
         {
             MessageBox.Show(ex.Message, "DalmeDor launcher bootstrap", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
+    }
+
+    /// <summary>Main's work without its error dialog, so that MsiStart starts the launcher the same way.</summary>
+    internal static async Task<int> RunAsync(string[] args)
+    {
+        // The MSI entry point takes exactly one argument and skips config parsing entirely.
+        if (args.Length == 1 && args[0] == "--msi-start") return await MsiStart.RunAsync();
+        // Recovery needs four arguments: config, verb, signed manifest and acknowledgement
+        // path.
+        bool recover = args.Length == 4 && args[1] == "retry-interrupted-ready-update";
+        if (args.Length != 1 && !(args.Length == 3 && args[1] == "install") && !recover)
+            throw new ArgumentException("Use <config.json>, <config.json> install <signed-manifest.json>, or <config.json> retry-interrupted-ready-update <signed-manifest.json> <ack.json>.");
+        // A JSON null literal deserializes to null and is rejected here rather than failing
+        // later on a null config.
+        var config = JsonSerializer.Deserialize<BootstrapConfig>(await File.ReadAllBytesAsync(args[0])) ?? throw new InvalidDataException("Empty bootstrap config.");
+        config.Validate();
+        string packageRoot = Path.GetFullPath(config.PackageRoot), stateDir = Path.GetFullPath(config.StateDirectory);
+        using var http = new HttpClient();
+        var patcher = new Patcher(packageRoot, new HttpArtifactSource(http), "launcher");
+        var state = new SelfUpdateStore(stateDir);
+        var controller = new BootstrapController(patcher, state, new ProcessLauncherRunner(), config.TrustedKeys, config.Channel, Path.Combine(stateDir, "acks"));
+        // After a retry with four arguments, the install branch below is skipped and control
+        // goes straight to running the launcher.
+        if (recover) controller.RetryInterruptedReadyCandidate(await File.ReadAllBytesAsync(args[2]), args[3]);
+        if (args.Length == 3)
+        {
+            var bytes = await File.ReadAllBytesAsync(args[2]);
+            // The manifest must verify against the pinned keys, the configured channel,
+            // Windows x64 and the "launcher" product before any release field is trusted.
+            var manifest = ManifestVerifier.Verify(bytes, config.TrustedKeys, config.Channel, "win", "x64", DateTimeOffset.UtcNow, "launcher");
+            if (manifest.ReleaseSequence < 1) throw new InvalidDataException("Launcher package needs a signed positive release sequence.");
+            // With no current build this is a first install, done under the bootstrap lease;
+            // otherwise the package is staged as a candidate beside the running build.
+            if (patcher.State.Current == null)
+            {
+                using var lease = state.AcquireBootstrapLease();
+                await patcher.InstallAsync(manifest, bytes, config.TrustedKeys, "win", "x64");
+            }
+            else await controller.BeginCandidateAsync(manifest, bytes);
+        }
+        // Every successful path ends here, and the launcher gets 30 seconds to report ready.
+        return await controller.RunAsync(config.UiConfigPath, TimeSpan.FromSeconds(30));
     }
 }
 
@@ -87,8 +93,9 @@ internal sealed class ProcessLauncherChild(OwnedWindowsProcess owned, string ack
         DateTimeOffset until = DateTimeOffset.UtcNow + timeout;
         while (DateTimeOffset.UtcNow < until)
         {
-            // An exited child can never acknowledge, so waiting stops early.
-            if (process.HasExited) return false;
+            // An exited child that left no acknowledgement can never acknowledge, so waiting stops
+            // early.
+            if (process.HasExited && !File.Exists(ackPath)) return false;
             if (File.Exists(ackPath))
             {
                 if ((File.GetAttributes(ackPath) & FileAttributes.ReparsePoint) != 0) throw new IOException("Launcher readiness acknowledgement cannot be a link.");
