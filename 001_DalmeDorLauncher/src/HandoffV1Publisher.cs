@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace DalmeDor.Launcher;
 
 /// <summary>What the game reads from the v1 handoff file; LeaseHandle is the inherited saved-data lease.</summary>
-public sealed record HandoffV1(string Schema, string BuildId, ConnectionTarget Target, string DataRoot, long LeaseHandle);
+internal sealed record HandoffV1(string Schema, string BuildId, ConnectionTarget Target, string DataRoot, long LeaseHandle);
 
 /// <summary>
 /// Hands the open saved-data lease to the game. A guardian keeps the lease until the game exits,
