@@ -6,7 +6,7 @@ public sealed record ActiveState(InstalledBuild Current, InstalledBuild Previous
 public sealed record InstalledBuild(string Directory, string BuildId, int Protocol, int Content, int SaveSchema);
 
 /// <summary>
-/// CompletedBytes and TotalBytes count bytes for the File named in this report.
+/// CompletedBytes and TotalBytes count bytes of the whole release; File names the file just verified.
 /// </summary>
 public sealed record PatchProgress(string Phase, string File, long CompletedBytes, long TotalBytes);
 

@@ -19,8 +19,8 @@ public sealed class HttpArtifactSource(HttpClient http) : IArtifactSource
             response.EnsureSuccessStatusCode();
             await response.Content.CopyToAsync(destination, cancellationToken);
         }
-        // Callers handle IOException, so a refused connection or an error status is one too.
-        catch (HttpRequestException exception) { throw new IOException("Download failed: " + url + ". " + exception.Message, exception); }
+        // Callers handle IOException, so a refused connection, an error status or a timeout is one too.
+        catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException && !cancellationToken.IsCancellationRequested) { throw new IOException("Download failed: " + url + ". " + exception.Message, exception); }
     }
 }
 

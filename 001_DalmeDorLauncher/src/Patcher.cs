@@ -132,8 +132,8 @@ public sealed partial class Patcher(string root, IArtifactSource source, string 
             Directory.Move(stage, destination);
             ActivationTestHook?.Invoke(PatcherActivationTestPoint.AfterDirectoryPromotion);
             // The build that was current becomes Previous, so only one build is ever retained for
-            // rollback.
-            WriteState(new(installed, before.Current));
+            // rollback. A repair replaces the damaged current build and keeps the retained one.
+            WriteState(new(installed, expectedCurrent is null ? before.Current : before.Previous));
             ActivationTestHook?.Invoke(PatcherActivationTestPoint.AfterStateReplacement);
             progress?.Report(new("activated", "", required, required)); return installed;
         }

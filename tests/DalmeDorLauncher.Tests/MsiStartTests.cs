@@ -25,6 +25,7 @@ public sealed class MsiStartTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         foreach (var name in new[] { MsiStart.SettingsName, MsiStart.ManifestName }) File.Delete(Path.Combine(AppContext.BaseDirectory, name));
         fixture.Dispose();
     }
@@ -48,6 +49,28 @@ public sealed class MsiStartTests : IDisposable
         Fixture.MakeExecutable(patcher.GetVerifiedExecutable(fixture.Trust, "dev", "win", "x64"));
 
         Assert.Equal(4, await MsiStart.RunAsync());
+    }
+
+    [Fact]
+    public async Task PinRepairPassesOverARetainedBuildThatNoLongerVerifies()
+    {
+        WriteConfig(standard, Config(standard));
+        var patcher = new Patcher(Config(standard).PackageRoot, new HttpArtifactSource(fixture.Http), "launcher");
+        foreach (var buildId in new[] { "launcher-1", "launcher-2" })
+        {
+            var release = fixture.Publish(buildId, 1, Fixture.Launcher(), "launcher.sh");
+            await patcher.InstallAsync(release, fixture.Sign("launcher", release), fixture.Trust, "win", "x64");
+        }
+        File.AppendAllText(Path.Combine(Config(standard).PackageRoot, "builds", patcher.State.Previous.Directory, "launcher.sh"), "#");
+        var config = Directory.CreateDirectory(Path.Combine(fixture.Root, "config")).FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        var pins = Directory.CreateDirectory(Path.Combine(config, "Microsoft", "Internet Explorer", "Quick Launch", "User Pinned", "TaskBar")).FullName;
+        File.WriteAllText(Path.Combine(pins, "launcher.lnk"), "");
+
+        // The current build still verifies, so the repair goes on to the shortcut service, which
+        // Linux lacks.
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(MsiStart.RunAsync);
+        Assert.Contains("shortcut service", error.Message);
     }
 
     [Fact]

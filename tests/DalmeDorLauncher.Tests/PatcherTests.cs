@@ -52,17 +52,21 @@ public sealed class PatcherTests : IDisposable
     }
 
     [Fact]
-    public async Task RepairRestoresADamagedFile()
+    public async Task RepairRestoresADamagedFileAndKeepsTheRetainedBuild()
     {
         var patcher = Create();
-        var build = await InstallAsync(patcher, "client-1");
+        var retained = await InstallAsync(patcher, "client-1");
+        var build = await InstallAsync(patcher, "client-2");
         File.WriteAllText(Path.Combine(InstallRoot, "builds", build.Directory, "data", "level.bin"), "damaged");
         Assert.Throws<InvalidDataException>(() => patcher.VerifyInstalled(build, fixture.Trust, "dev", "win", "x64"));
 
         await patcher.RepairAsync(fixture.Trust, "dev", "win", "x64");
 
         patcher.VerifyInstalled(patcher.State.Current, fixture.Trust, "dev", "win", "x64");
-        Assert.Equal("client-1", patcher.State.Current.BuildId);
+        Assert.Equal("client-2", patcher.State.Current.BuildId);
+        Assert.Equal(retained, patcher.State.Previous);
+        patcher.Rollback(1, fixture.Trust, "dev", "win", "x64");
+        Assert.Equal(retained, patcher.State.Current);
     }
 
     [Fact]
@@ -145,6 +149,13 @@ public sealed class PatcherTests : IDisposable
         File.Delete(Path.Combine(fixture.Site, "client-1", "game.sh"));
         Assert.Equal(cached, await patcher.GetVerifiedFileAsync(file, default));
         await Assert.ThrowsAsync<IOException>(() => patcher.GetVerifiedFileAsync(file with { Sha256 = new string('1', 64) }, default));
+
+        // A server that never answers fails the download when the client's timeout ends.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        var slow = new Patcher(InstallRoot, new HttpArtifactSource(new HttpClient { Timeout = TimeSpan.FromMilliseconds(200) }));
+        await Assert.ThrowsAsync<IOException>(() => slow.GetVerifiedFileAsync(file with { Sha256 = new string('2', 64), Url = "http://" + silent.LocalEndpoint + "/" }, default));
+        silent.Stop();
     }
 
     [Fact]

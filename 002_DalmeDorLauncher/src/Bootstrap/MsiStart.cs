@@ -37,9 +37,10 @@ internal static class MsiStart
             var config = ReadConfig(root);
             using var http = new HttpClient();
             var patcher = new Patcher(config.PackageRoot, new HttpArtifactSource(http), "launcher");
-            // Evaluated per pin, and only for a pin that exists.
+            // Evaluated per pin, and only for a pin that exists. A build that no longer verifies,
+            // such as a retained one whose signed metadata has expired, repairs no pin.
             var executables = new[] { patcher.State.Current, patcher.State.Previous }.OfType<InstalledBuild>()
-                .Select(build => patcher.GetVerifiedExecutable(build, config.TrustedKeys, config.Channel, "win", "x64"));
+                .SelectMany(build => { try { return new[] { patcher.GetVerifiedExecutable(build, config.TrustedKeys, config.Channel, "win", "x64") }; } catch (InvalidDataException) { return []; } });
             foreach (var pin in Directory.EnumerateFiles(pins, "*.lnk"))
                 PinnedShortcutRecovery.TryRepair(pin, Environment.ProcessPath!, Path.Combine(config.StateDirectory, "shortcut-backups"), executables);
         }
