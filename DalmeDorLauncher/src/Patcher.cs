@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
-using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Security.Cryptography;
 
 namespace DalmeDor.Launcher;
@@ -222,16 +220,16 @@ public sealed partial class Patcher(string root, IArtifactSource source, string 
         bool historicalLauncher)
     {
         var directory = BuildPath(build);
-        var ledgerBytes = File.ReadAllBytes(Path.Combine(directory, "release.signed.json"));
+        var envelope = File.ReadAllBytes(Path.Combine(directory, "release.signed.json"));
         var release = historicalLauncher
             ? ManifestVerifier.VerifyLauncherReplacementBaseline(
-                ledgerBytes,
+                envelope,
                 trust,
                 channel,
                 platform,
                 architecture)
             : ManifestVerifier.Verify(
-                ledgerBytes,
+                envelope,
                 trust,
                 channel,
                 platform,
@@ -331,9 +329,8 @@ public sealed partial class Patcher(string root, IArtifactSource source, string 
         var lease = AcquireSchemaLease();
         try
         {
-            var process = await HandoffV1Publisher.LaunchAsync(SafeTarget(directory, release.Executable), directory, release, typedTarget, DataPath, lease, cancellationToken, breakAwayFromJob, killOnOwnerExit: steam480DevEnabled, testOnlyLogFile: testOnlyLogFile, testOnlyKillOnOwnerExit: testOnlyKillOnOwnerExit)
+            return await HandoffV1Publisher.LaunchAsync(SafeTarget(directory, release.Executable), directory, release, typedTarget, DataPath, lease, cancellationToken, breakAwayFromJob, killOnOwnerExit: steam480DevEnabled, testOnlyLogFile: testOnlyLogFile, testOnlyKillOnOwnerExit: testOnlyKillOnOwnerExit)
                 .ConfigureAwait(false);
-            return process;
         }
         finally { if (lease is not null && !HandoffV1Publisher.IsGuarding(lease)) lease.Dispose(); }
     }

@@ -242,8 +242,7 @@ public sealed class BootstrapController(
         // code is passed through.
         if (!selected.IsCandidate || state.State?.Phase != SelfUpdatePhase.Trial)
         {
-            int ordinaryExitCode = await child.WaitForExitAsync();
-            return ordinaryExitCode;
+            return await child.WaitForExitAsync();
         }
 
         bool ready;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using DalmeDor.Launcher.Branding;
 
@@ -23,7 +22,7 @@ internal static class MsiRootRecovery {
         if (!Directory.Exists(target)) {
             // A .complete marker with no standard root means an earlier success was later undone,
             // so no new install is allowed.
-            if (Directory.Exists(parent)) foreach (var _ in Directory.EnumerateFileSystemEntries(parent, "LordeTor.msi-recovery-*.complete")) throw new IOException("A completed LordeTor recovery has lost its standard root. Review " + _ + " and retained backup before creating another installation.");
+            if (Directory.Exists(parent)) foreach (var marker in Directory.EnumerateFileSystemEntries(parent, "LordeTor.msi-recovery-*.complete")) throw new IOException("A completed LordeTor recovery has lost its standard root. Review " + marker + " and retained backup before creating another installation.");
             var packages = Path.Combine(Path.GetDirectoryName(parent)!, "Packages");
             // This looks for a leftover backup in the Codex package storage. Its presence means
             // the original was moved while no standard root exists.

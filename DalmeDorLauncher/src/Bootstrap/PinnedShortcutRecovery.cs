@@ -29,7 +29,7 @@ internal static class PinnedShortcutRecovery
             dynamic link = shell.CreateShortcut(pin);
             string targetPath = link.TargetPath;
             string arguments = link.Arguments;
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(link);
+            Marshal.ReleaseComObject(link);
             // Only a pin with no arguments that points at a verified executable is repaired;
             // anything else is left untouched and reports false.
             if (string.IsNullOrWhiteSpace(targetPath) || !string.IsNullOrWhiteSpace(arguments)
@@ -56,11 +56,11 @@ internal static class PinnedShortcutRecovery
                 replacement.WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(bootstrap));
                 replacement.IconLocation = Path.GetFullPath(bootstrap) + ",0";
                 replacement.Save();
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(replacement);
+                Marshal.ReleaseComObject(replacement);
                 dynamic verifiedShortcut = shell.CreateShortcut(temporary);
                 string verifiedTarget = verifiedShortcut.TargetPath;
                 string verifiedArguments = verifiedShortcut.Arguments;
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(verifiedShortcut);
+                Marshal.ReleaseComObject(verifiedShortcut);
                 if (!Path.GetFullPath(verifiedTarget).Equals(Path.GetFullPath(bootstrap), StringComparison.OrdinalIgnoreCase)
                     || verifiedArguments != "--msi-start") throw new IOException("Replacement shortcut did not verify.");
                 // Compare the live pin to the bytes read before any change, so a pin edited during
@@ -81,7 +81,7 @@ internal static class PinnedShortcutRecovery
         }
         finally
         {
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(shell);
+            Marshal.ReleaseComObject(shell);
         }
     }
 }

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace DalmeDor.Launcher.Bootstrap;
 
 /// <summary>
